@@ -1,0 +1,9 @@
+namespace Intuit.Spc.Esd.WinClient.Application
+{
+	public enum OverrideMode
+	{
+		None,
+		Manual,
+		Timing
+	}
+}
