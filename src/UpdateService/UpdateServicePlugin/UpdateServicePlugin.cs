@@ -27,6 +27,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
         private BackgroundDownloader mBackgroundDownloader;
         private BackgroundFinalizer mBackgroundFinalizer;
         private BackgroundUpdateChecker mBackgroundUpdateChecker;
+        private BackgroundInstaller mBackgroundInstaller;
         private SharedDownloadsServer mSharedDownloadsServer;
 
         public UpdateServicePlugin() : base("Update Service Plugin")
@@ -41,6 +42,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
             mBackgroundDownloader = new BackgroundDownloader();
             mBackgroundFinalizer = new BackgroundFinalizer();
             mBackgroundUpdateChecker = new BackgroundUpdateChecker();
+            mBackgroundInstaller = new BackgroundInstaller();
             mSharedDownloadsServer = new SharedDownloadsServer();
         }
 
@@ -127,6 +129,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
                 mBackgroundUpdateChecker.Start();
                 mBackgroundDownloader.Start();
                 mBackgroundFinalizer.Start();
+                mBackgroundInstaller.Start();
                 mSharedDownloadsServer.Start();
                 ElevatedUtilities.UpdateSettingUpdated += new EventHandler<UpdateSettingUpdatedEventArgs>(ElevatedUtilities_UpdateSettingUpdated);
                 OverrideSettings.Instance.Changed += new EventHandler<EventArgs>(OverrideSettings_Changed);
@@ -147,6 +150,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
                 mBackgroundUpdateChecker.Stop();
                 mBackgroundDownloader.Stop();
                 mBackgroundFinalizer.Stop();
+                mBackgroundInstaller.Stop();
                 mSharedDownloadsServer.Stop();                
                 OverrideSettings.Instance.Changed -= new EventHandler<EventArgs>(OverrideSettings_Changed);
             }

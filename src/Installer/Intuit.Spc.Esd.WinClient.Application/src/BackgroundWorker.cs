@@ -325,13 +325,13 @@ namespace Intuit.Spc.Esd.WinClient.Application
 
         protected static UpdateManagerModel GetUpdateManagerModel(string applicationId, DeliveryTarget[] targets)
         {
-            bool includeApp = true;
+            bool includeApp = false;
             var componentIds = new System.Collections.Specialized.StringCollection();
             foreach (DeliveryTarget target in targets)
             {
                 if (target is ApplicationDescriptor)
                 {
-                    includeApp = false;
+                    includeApp = true;
                 }
                 else
                 {

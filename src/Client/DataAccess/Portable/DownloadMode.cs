@@ -1,0 +1,8 @@
+namespace Intuit.Spc.Esd.Client.DataAccess.Portable
+{
+    public enum DownloadMode
+    {
+        PeersOrServer,
+        ServerOnly
+    }
+}
