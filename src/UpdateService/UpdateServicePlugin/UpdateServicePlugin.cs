@@ -48,9 +48,12 @@ namespace Intuit.Spc.Esd.WinClient.Application
 
         private void OverrideSettings_Changed(object sender, EventArgs e)
         {
-            Stop();
-            OverrideSettings.Initialize();
-            Start();
+            lock (this)
+            {
+                Stop();
+                OverrideSettings.Initialize();
+                Start();
+            }
         }
 
         private void ElevatedUtilities_UpdateSettingUpdated(object sender, UpdateSettingUpdatedEventArgs e)

@@ -135,6 +135,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
 				if (mBroadcastServer.Running)
 				{
 					sLog.Debug("Stopping broadcast server");
+					mTcpRemotingServer.Stop();
 					mBroadcastServer.Stop();
 					sLog.Debug("Stopped broadcast server");
 				}

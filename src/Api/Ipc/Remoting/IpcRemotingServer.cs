@@ -19,12 +19,17 @@ namespace Intuit.Spc.Esd.WinClient.Ipc.Remoting
 
         private IpcServerChannel mChannel;
 
+        // The services stay published across restarts of the channel
+        static IpcRemotingServer()
+        {
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(ElevatedUtilities), typeof(ElevatedUtilities).Name, WellKnownObjectMode.SingleCall);
+            RemotingConfiguration.RegisterWellKnownServiceType(typeof(CachedFileClientService), typeof(CachedFileClientService).Name, WellKnownObjectMode.SingleCall);
+        }
+
         public void Start()
         {
             mChannel = new IpcServerChannel(PortName);
             ChannelServices.RegisterChannel(mChannel, false);
-            RemotingConfiguration.RegisterWellKnownServiceType(typeof(ElevatedUtilities), typeof(ElevatedUtilities).Name, WellKnownObjectMode.SingleCall);
-            RemotingConfiguration.RegisterWellKnownServiceType(typeof(CachedFileClientService), typeof(CachedFileClientService).Name, WellKnownObjectMode.SingleCall);
             mLog.Info("IPC server listening at " + mChannel.GetChannelUri());
         }
 
