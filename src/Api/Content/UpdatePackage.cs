@@ -29,7 +29,7 @@ namespace Intuit.Spc.Esd.WinClient.Api.Content
         public int MinorVersion { get; set; }
 
         [XmlAttribute]
-        public string PublishingPhase { get; set; }
+        public PublishingPhase PublishingPhase { get; set; }
 
         [XmlAttribute]
         public UpdateImportance Importance { get; set; }

@@ -28,7 +28,7 @@ namespace Intuit.Spc.Esd.WinClient.Ipc.Remoting
 
         public void Start()
         {
-            mChannel = new IpcServerChannel(PortName);
+            mChannel = new IpcServerChannel("EsdIpcServer", PortName);
             ChannelServices.RegisterChannel(mChannel, false);
             mLog.Info("IPC server listening at " + mChannel.GetChannelUri());
         }

@@ -1,0 +1,8 @@
+namespace Intuit.Spc.Esd.WinClient.Api.Content
+{
+    public enum PublishingPhase
+    {
+        Release,
+        Beta
+    }
+}
