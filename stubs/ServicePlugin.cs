@@ -6,10 +6,7 @@ namespace Intuit.Spc.Esd.WinClient.Application.UpdateService
     {
         protected ServicePlugin(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; private set; }
 
         public abstract void Start();
 
