@@ -8,6 +8,7 @@ using Intuit.Spc.Esd.WinClient.Api.Configuration;
 using Intuit.Spc.Esd.WinClient.Api.Content;
 using Intuit.Spc.Esd.WinClient.Api.Internal.DataAccess;
 using Intuit.Spc.Esd.WinClient.Api.Updates;
+using Intuit.Spc.Esd.WinClient.Api.Updates.Advanced;
 using Xunit;
 
 namespace Intuit.Spc.Esd.WinClient.Application.Tests
@@ -132,6 +133,9 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
             Assert.Contains("Skipping NotDownloaded because it's not downloaded yet", log);
             string sent = Path.Combine(TestRoot.MessageServer, Environment.MachineName + "_App_DownloadActivity.xml");
             Assert.Equal(File.ReadAllText(Path.Combine(mStore, "DownloadActivity.xml")), File.ReadAllText(sent));
+
+            // An application without a store has no diagnostics to send
+            new UpdateManagerModel("Gone").UploadDiagnosticData(true, true);
 
             installer.ProcessApplications();
             Assert.Contains("There is nothing ready to install at the moment", TestRoot.Log());

@@ -137,6 +137,12 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
 
                 request.FileSize++;
                 Assert.Null(handler.Handle(request));
+
+                // A name that leads out of the cache folder finds nothing there
+                File.WriteAllText(Path.Combine(TestRoot.MessageServer, "Other.bin"), "shared file");
+                request.FileName = "../MessageServer/Other.bin";
+                request.FileSize--;
+                Assert.Null(handler.Handle(request));
             }
             finally
             {

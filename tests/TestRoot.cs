@@ -120,7 +120,16 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
         internal static string Log()
         {
             string path = Path.Combine(Logs, Logger.DefaultLogFileName);
-            return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+            if (!File.Exists(path))
+            {
+                return string.Empty;
+            }
+
+            // Shared for writing, else a line the plug-in writes meanwhile is lost
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         internal static bool WaitUntil(Func<bool> condition)

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Remoting.Channels.Tcp;
+using Intuit.Spc.Esd.Client.DataAccess.Portable;
 using Intuit.Spc.Esd.WinClient.Api.Configuration;
 using Intuit.Spc.Esd.WinClient.Api.Internal.Ipc;
 using Intuit.Spc.Esd.WinClient.Ipc.Remoting;
@@ -14,6 +17,7 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
         static UpdateServicePluginTests()
         {
             ChannelServices.RegisterChannel(new IpcClientChannel(), false);
+            ChannelServices.RegisterChannel(new TcpClientChannel(), false);
         }
 
         public UpdateServicePluginTests()
@@ -37,6 +41,14 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
 
             Assert.Contains("Stopped Update Service Plugin", log);
             Assert.DoesNotContain("ERROR", log);
+
+            // An override file that cannot be read yet leaves the workers on their timers
+            string overrides = Path.Combine(TestRoot.Logs, "OverrideSettings.xml");
+            File.WriteAllText(overrides, "<OverrideSettings><Mode>Man");
+            plugin.Start();
+            plugin.Stop();
+            File.Delete(overrides);
+            Assert.DoesNotContain("Failed to start", TestRoot.Log());
         }
 
         [Fact]
@@ -76,7 +88,9 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
         [Fact]
         public void SettingChangedThroughIpcChecksForUpdatesThenDownloads()
         {
-            TestRoot.Register("App", AutomaticUpdateSetting.Disabled);
+            ApplicationSettings settings = TestRoot.Register("App", AutomaticUpdateSetting.Disabled);
+            settings.SharedDownloadsServer = true;
+            settings.Save();
             TestRoot.Publish(TestRoot.Package("P1", "App"));
             UpdateServicePlugin plugin = new UpdateServicePlugin();
             plugin.Start();
@@ -89,6 +103,10 @@ namespace Intuit.Spc.Esd.WinClient.Application.Tests
                 Assert.Contains("Running background checks due to change in update pref for App", TestRoot.Log());
                 Assert.Contains("Obtained Jobid", TestRoot.Log());
                 Assert.Equal(AutomaticUpdateSetting.AutoCheckAndAuto, ConfigurationManager.GetSettings("App").AutoUpdateSetting);
+
+                // The shared downloads TCP channel does not serve the client programs' IPC services
+                ElevatedUtilities overTcp = (ElevatedUtilities)Activator.GetObject(typeof(ElevatedUtilities), "tcp://127.0.0.1:" + new SettingsDataAccessor().GetSharedDownloadsTcpPort() + "/ElevatedUtilities");
+                Assert.Throws<RemotingException>(() => overTcp.SetAutoUpdateSetting("App", AutomaticUpdateSetting.Disabled));
             }
             finally
             {

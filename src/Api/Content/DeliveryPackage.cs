@@ -60,11 +60,13 @@ namespace Intuit.Spc.Esd.WinClient.Api.Content
             return Path.Combine("Files", UniqueId);
         }
 
-        // Hands the downloaded files to the Windows Installer, then records the package installed
+        // Hands the downloaded files to the Windows Installer, with its user interface or silently, then records the package installed
         public void Install(bool showUserInterface, IWin32Window owner, out bool cancelled)
         {
             cancelled = false;
             string persistentStoreDirectory = ApplicationDescriptor.GetExistingPersistentStoreDirectory(ApplicationId);
+            IntPtr window = owner == null ? IntPtr.Zero : owner.Handle;
+            Installer.SetInternalUI(showUserInterface ? Installer.UILevelFull : Installer.UILevelNone, ref window);
             foreach (ContentFile file in FileContent)
             {
                 string path = Path.Combine(persistentStoreDirectory, GetFilesSubDirectory(), file.Name);

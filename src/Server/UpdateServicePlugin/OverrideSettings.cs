@@ -55,9 +55,18 @@ namespace Intuit.Spc.Esd.WinClient.Application
             {
                 mLog.Info("Overriding background behavior");
                 XmlSerializer serializer = new XmlSerializer(typeof(OverrideSettings));
-                using (FileStream fs = new FileStream(settingsFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                try
                 {
-                    mInstance = (Application.OverrideSettings)serializer.Deserialize(fs);
+                    using (FileStream fs = new FileStream(settingsFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        mInstance = (Application.OverrideSettings)serializer.Deserialize(fs);
+                    }
+                }
+                catch (Exception e)
+                {
+                    // Read again when the file changes
+                    mLog.Error("Failed to read " + settingsFileName, e);
+                    mInstance = new OverrideSettings();
                 }
             }
             else

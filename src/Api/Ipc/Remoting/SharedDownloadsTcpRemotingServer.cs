@@ -18,7 +18,7 @@ namespace Intuit.Spc.Esd.WinClient.Ipc.Remoting
 
         public void Start()
         {
-            mChannel = new TcpServerChannel("SharedDownloads", new SettingsDataAccessor().GetSharedDownloadsTcpPort());
+            mChannel = new TcpServerChannel("SharedDownloads", new SettingsDataAccessor().GetSharedDownloadsTcpPort(), new BinaryServerFormatterSinkProvider { Next = new PeerChannelSink() });
             ChannelServices.RegisterChannel(mChannel, false);
             mLog.Info("Shared downloads TCP server listening at " + GetRemoteServerAddress());
         }

@@ -101,7 +101,8 @@ namespace Intuit.Spc.Esd.WinClient.Api.Updates.Advanced
         public void UploadDiagnosticData(bool includeDownloadActivity, bool waitForCompletion)
         {
             ApplicationSettings settings = ConfigurationManager.GetSettings(ApplicationId);
-            string activityFile = Path.Combine(ApplicationDescriptor.GetExistingPersistentStoreDirectory(ApplicationId), DeliveryPackageDataAccessor.DownloadActivityFileName);
+            string persistentStoreDirectory = ApplicationDescriptor.GetExistingPersistentStoreDirectory(ApplicationId);
+            string activityFile = persistentStoreDirectory == null ? null : Path.Combine(persistentStoreDirectory, DeliveryPackageDataAccessor.DownloadActivityFileName);
             if (!includeDownloadActivity || !settings.IsMetricsSender || settings.MessageServer == null || !File.Exists(activityFile))
             {
                 mLog.Debug("No diagnostic data to send for " + ApplicationId);

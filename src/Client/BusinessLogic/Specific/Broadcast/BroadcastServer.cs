@@ -69,6 +69,7 @@ namespace Intuit.Spc.Esd.Client.BusinessLogic.Specific.Broadcast
         private void Receive(UdpClient udpClient)
         {
             BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new BroadcastMessageBinder();
             while (mUdpClient == udpClient)
             {
                 IPEndPoint sender = null;

@@ -12,9 +12,10 @@ namespace Intuit.Spc.Esd.Client.BusinessLogic.Specific.SharedDownloads
     {
         private readonly string mDirectory = ClientDirectoryUtilities.GetGlobalFileCacheDirectory();
 
+        // Only the name counts: a path given with it stays inside the cache folder
         internal string GetPath(string fileName)
         {
-            return Path.Combine(mDirectory, fileName);
+            return Path.Combine(mDirectory, Path.GetFileName(fileName));
         }
 
         // The path of the cached file with this name and size (and SHA-256 hash, when given), else null
