@@ -128,7 +128,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
 
             Client.DataAccess.Portable.DownloadMode mode = Client.DataAccess.Portable.DownloadMode.PeersOrServer;
 
-            if (((UpdatePackage)package).Importance == UpdateImportance.Critical)
+            if (package.Importance == UpdateImportance.Critical)
             {
                 mode = Client.DataAccess.Portable.DownloadMode.ServerOnly;
             }

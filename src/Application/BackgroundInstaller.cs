@@ -94,7 +94,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
                 IInstaller installer = (IInstaller)package;
                 if (installer.HasEndUserLicenseAgreement)
                 {
-                    mLog.Debug(@"Skipping " + package.UniqueId + @" because it has a " + @"EULA");
+                    mLog.Debug(@"Skipping " + package.UniqueId + @" because it has a EULA");
                     continue;
                 }
 

@@ -59,7 +59,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
                 {
                     using (FileStream fs = new FileStream(settingsFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
-                        mInstance = (Application.OverrideSettings)serializer.Deserialize(fs);
+                        mInstance = (OverrideSettings)serializer.Deserialize(fs);
                     }
                 }
                 catch (Exception e)
