@@ -339,8 +339,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
                 }
             }
 
-            UpdateManagerModel model = new UpdateManagerModel(applicationId, componentIds, includeApp);
-            return model;
+            return new UpdateManagerModel(applicationId, componentIds, includeApp);
         }
 
         protected internal abstract uint SecondsPastTimerStart { get; }
