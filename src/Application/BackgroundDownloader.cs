@@ -84,23 +84,23 @@ namespace Intuit.Spc.Esd.WinClient.Application
             {
                 try
                 {
-                    DeliveryPackage tempPackage = package as DeliveryPackage;
-                    if (tempPackage == null)
+                    DeliveryPackage deliveryPackage = package as DeliveryPackage;
+                    if (deliveryPackage == null)
                     {                        
                         mLog.Warning("Unknown package type: " + package.GetType().FullName);
 
                         continue;
                     }
 
-                    if (tempPackage.DownloadPhase == DeliveryPackageDownloadPhase.ReadyToDownload)
+                    if (deliveryPackage.DownloadPhase == DeliveryPackageDownloadPhase.ReadyToDownload)
                     {
-                        string jobId = DownloadUpdatesInBackground(tempPackage, persistenceStore);
+                        string jobId = DownloadUpdatesInBackground(deliveryPackage, persistenceStore);
                         if (jobId == FileManager.NullJob)
                         {
                             mLog.Error("Phase was DeliveryPackageDownloadPhase.ReadyToDownload, but returned job id was -1");
                             continue;
                         }
-                        accessor.StartDownloadJob(tempPackage, jobId);
+                        accessor.StartDownloadJob(deliveryPackage, jobId);
                     }
                 }
                 catch (Exception ex)

@@ -59,7 +59,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
 
 			sLog.Debug("ServerEndpoint = " + client);
 
-			CachedFileClientService.SharedDownloadsSettingUpdated += CachedFileClientService_ApplicationUpdated;
+			CachedFileClientService.SharedDownloadsSettingUpdated += CachedFileClientService_SharedDownloadsSettingUpdated;
 			CachedFileClientService.JobUpdated += CachedFileClientService_JobUpdated;
 			CachedFileClientService.BroadcastClient = mBroadcastClient;
 			mCachedFileJobProcessor = CachedFileJobProcessor.Instance;
@@ -198,7 +198,7 @@ namespace Intuit.Spc.Esd.WinClient.Application
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void CachedFileClientService_ApplicationUpdated(object sender, SharedDownloadsSettingsUpdatedEventArgs e)
+		private void CachedFileClientService_SharedDownloadsSettingUpdated(object sender, SharedDownloadsSettingsUpdatedEventArgs e)
 		{
 			try
 			{
